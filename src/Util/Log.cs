@@ -1,0 +1,20 @@
+using System;
+using System.IO;
+using IDTEST500.Util;
+
+namespace IDTEST500.Util
+{
+    class Log
+    {
+        /// <summary>
+        /// A relative path, so the log file lands in the current working directory.
+        /// </summary>
+        const string logPath = @".\log.log";
+        public static void log(Object input)
+        {
+            var input2 = Dateprovider.getActualDate() + ": " + input + ";";
+            // Appends one line per call and creates the file if it does not exist.
+            File.AppendAllLines(logPath, new[] { input2 });
+        }
+    }
+}
