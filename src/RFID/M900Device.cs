@@ -13,8 +13,8 @@ namespace IDTEST500.RFID
 
         public M900Device(string portName, int baudRate)
         {
-            // The port always runs at 115200 baud with 8 data bits, no parity and one stop bit.
-            serialport = new SerialPort(portName, 115200, Parity.None, 8, StopBits.One);
+            // The port runs at the given baud rate with 8 data bits, no parity and one stop bit.
+            serialport = new SerialPort(portName, baudRate, Parity.None, 8, StopBits.One);
             // After 5000 ms without data, Read throws, and Receive turns that into its "-1"
             // result.
             serialport.ReadTimeout = 5000;
