@@ -44,19 +44,21 @@ namespace IDTEST500.RFID
             bool response = false;
 
             // The handler runs on a serial port worker thread and only sets the flag that the
-            // polling loop below reads.
-            serialport.DataReceived += delegate
+            // polling loop below reads. It is removed again before returning.
+            SerialDataReceivedEventHandler handler = delegate
             {
                 response = true;
             };
+            serialport.DataReceived += handler;
             
             // Checks 100 times at 50 ms intervals, which gives up after about 5 seconds.
             for (int i = 0; i < 100; i++)
             {
-                if (response) return response;
+                if (response) break;
                 System.Threading.Thread.Sleep(50);
             }
 
+            serialport.DataReceived -= handler;
             return response;
         }
 
