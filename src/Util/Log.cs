@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using IDTEST500.Util;
 
 namespace IDTEST500.Util
 {
@@ -12,9 +11,8 @@ namespace IDTEST500.Util
         const string logPath = @".\log.log";
         public static void log(Object input)
         {
-            var input2 = Dateprovider.getActualDate() + ": " + input + ";";
             // Appends one line per call and creates the file if it does not exist.
-            File.AppendAllLines(logPath, new[] { input2 });
+            File.AppendAllLines(logPath, new[] { Dateprovider.getActualDate() + ": " + input + ";" });
         }
     }
 }
