@@ -75,8 +75,8 @@ namespace IDTEST500
             var m900device = new M900Device(cMB_Port.Text, (int)cMB_Baudrate.SelectedItem);
 
             tBL_Output.Text = "";
-            Log.log("Start Test, COM-Port: " + (string)cMB_Port.SelectedItem);
-            printLogOutput("Start Test, COM-Port: " + (string)cMB_Port.SelectedItem);
+            Log.log("Start Test, COM-Port: " + cMB_Port.SelectedItem);
+            printLogOutput("Start Test, COM-Port: " + cMB_Port.SelectedItem);
 
             Log.log("Opening port");
             printLogOutput("Opening port");
@@ -157,8 +157,8 @@ namespace IDTEST500
             Log.log("Serial Number: " + AddWhitespaces(serialnumberresponse.Substring(8, length2 * 2)));
             printLogOutput("Serial Number: " + AddWhitespaces(serialnumberresponse.Substring(8, length2 * 2)));
 
-            Log.log("Station: " + (string)cMB_Station.SelectedItem);
-            printLogOutput("Station: " + (string)cMB_Station.SelectedItem);
+            Log.log("Station: " + cMB_Station.SelectedItem);
+            printLogOutput("Station: " + cMB_Station.SelectedItem);
             // These strings must match the items added in the constructor exactly, because the
             // station branch is chosen by string comparison.
             if ((string)cMB_Station.SelectedItem == "Teststation")
